@@ -1,0 +1,15 @@
+using Avalonia.Controls;
+
+namespace Jalvitec.UI.Views;
+
+public partial class MainWindow : Window
+{
+    /// <summary>
+    /// The XAML bindings expect a MainViewModel as DataContext.
+    /// </summary>
+    public MainWindow()
+    {
+        // Loads the XAML layout; without it the window is empty.
+        InitializeComponent();
+    }
+}
