@@ -75,7 +75,9 @@ public class App : Avalonia.Application
         services.AddSingleton<ISettingsService, SettingsService>();
         services.AddSingleton<INetworkMutationGate, NetworkMutationGate>();
 
-        if (OperatingSystem.IsWindows())
+        // JALVITEC_PLATFORM picks a service set on other systems, to run against the stand-ins in stubs/.
+        var platform = Environment.GetEnvironmentVariable("JALVITEC_PLATFORM");
+        if (OperatingSystem.IsWindows() || platform == "Windows")
         {
             services.AddSingleton<ICommandExecutor, ProcessCommandExecutor>();
             services.AddSingleton<INetworkAdapterService, WindowsNetworkAdapterService>();
@@ -100,7 +102,7 @@ public class App : Avalonia.Application
             services.AddSingleton<TcpTuningViewModel>();
             services.AddSingleton<MaintenanceViewModel>();
         }
-        else if (OperatingSystem.IsMacOS())
+        else if (OperatingSystem.IsMacOS() || platform == "MacOS")
         {
             services.AddSingleton<ICommandExecutor, MacElevatedCommandExecutor>();
             services.AddSingleton<INetworkAdapterService, MacNetworkAdapterService>();
@@ -110,7 +112,7 @@ public class App : Avalonia.Application
         }
         else
         {
-            // Any other OS fails here at startup, before a window is created.
+            // Any other OS without JALVITEC_PLATFORM fails here at startup, before a window is created.
             throw new PlatformNotSupportedException("Jalvitec は Windows と macOS のみサポートしています。");
         }
 

@@ -5,7 +5,7 @@ namespace Jalvitec.UI.Views;
 public partial class MainWindow : Window
 {
     /// <summary>
-    /// The XAML bindings expect a MainViewModel as DataContext.
+    /// The XAML bindings expect a MainWindowViewModel as DataContext.
     /// </summary>
     public MainWindow()
     {

@@ -1,0 +1,11 @@
+using Avalonia.Controls;
+
+namespace Jalvitec.UI.Views;
+
+public partial class MaintenanceView : UserControl
+{
+    public MaintenanceView()
+    {
+        InitializeComponent();
+    }
+}

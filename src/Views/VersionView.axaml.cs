@@ -1,0 +1,11 @@
+using Avalonia.Controls;
+
+namespace Jalvitec.UI.Views;
+
+public partial class VersionView : UserControl
+{
+    public VersionView()
+    {
+        InitializeComponent();
+    }
+}
