@@ -21,6 +21,7 @@ public partial class DnsSettingsViewModel : GateViewModel
     private readonly IDotConfigurationService? _dot;
     private readonly IGhostAdapterService? _ghost;
     private readonly INetworkAdapterNameService? _names;
+    private int _dohReads;
 
     [ObservableProperty] private NetworkAdapterInfo? _selectedAdapter;
     [ObservableProperty] private NetworkAdapterDetails? _adapterDetails;
@@ -94,19 +95,22 @@ public partial class DnsSettingsViewModel : GateViewModel
         }
     }
 
-    // DoH is read back from the OS; DoT cannot be, so it starts unchecked.
+    // DoH is read back from the OS; DoT cannot be, so it starts unchecked. Only the latest read
+    // sets the box, so a slow one for an earlier selection is dropped.
     private async Task ReadDohStateAsync()
     {
-        var preset = SelectedPreset;
+        var (preset, read) = (SelectedPreset, ++_dohReads);
         EnableDot = false;
+        bool enabled;
         try
         {
-            EnableDoh = SupportsDoh && await _doh!.IsEnabledAsync([.. preset.Ipv4Servers, .. preset.Ipv6Servers], preset.DohTemplate!);
+            enabled = SupportsDoh && await _doh!.IsEnabledAsync([.. preset.Ipv4Servers, .. preset.Ipv6Servers], preset.DohTemplate!);
         }
         catch (Exception)
         {
-            EnableDoh = false;
+            enabled = false;
         }
+        if (read == _dohReads) EnableDoh = enabled;
     }
 
     [RelayCommand]

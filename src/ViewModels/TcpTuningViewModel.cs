@@ -6,7 +6,7 @@ using Jalvitec.Core.Models;
 
 namespace Jalvitec.UI.ViewModels;
 
-public sealed record Ipv4AdapterMetricListRow(string InterfaceAlias, int Metric, int Mtu)
+public sealed record Ipv4AdapterMetricListRow(string InterfaceAlias, int Metric, long Mtu)
 {
     public string DisplayName => $"{InterfaceAlias} (メトリック {Metric}, MTU {Mtu})";
 }

@@ -14,7 +14,8 @@ public interface ITcpTuningService
     Task<CommandResult> SetAutoTuningLevelAsync(AutoTuningLevel level);
     // feature is the netsh name: rsc, ecncapability, timestamps, rss, fastopen.
     Task<CommandResult> SetGlobalFeatureAsync(string feature, bool enable);
-    Task<IReadOnlyList<(string Alias, int Metric, int Mtu)>> GetIpv4InterfacesAsync();
+    // NlMtu is a uint: the loopback interface reports 4294967295.
+    Task<IReadOnlyList<(string Alias, int Metric, long Mtu)>> GetIpv4InterfacesAsync();
     Task<CommandResult> SetMtu1500Async(string interfaceAlias);
     Task<CommandResult> ShowGlobalAsync();
 }

@@ -41,7 +41,7 @@ public sealed class WindowsTcpTuningService(ICommandExecutor executor) : ITcpTun
     public Task<CommandResult> SetGlobalFeatureAsync(string feature, bool enable) =>
         executor.RunAsync("netsh", "int", "tcp", "set", "global", $"{feature}={(enable ? "enabled" : "disabled")}");
 
-    public async Task<IReadOnlyList<(string Alias, int Metric, int Mtu)>> GetIpv4InterfacesAsync() =>
+    public async Task<IReadOnlyList<(string Alias, int Metric, long Mtu)>> GetIpv4InterfacesAsync() =>
         (await executor.QueryJsonAsync<InterfaceJson[]>(
             "ConvertTo-Json -InputObject @(Get-NetIPInterface -AddressFamily IPv4 | Select-Object InterfaceAlias, InterfaceMetric, NlMtu)"))
             .Select(i => (i.InterfaceAlias, i.InterfaceMetric, i.NlMtu)).ToList();
@@ -53,5 +53,5 @@ public sealed class WindowsTcpTuningService(ICommandExecutor executor) : ITcpTun
 
     private sealed record StatusJson(string CongestionProvider, string AutoTuningLevelLocal, string EcnCapability,
         string Timestamps, string ReceiveSideScaling, string ReceiveSegmentCoalescing);
-    private sealed record InterfaceJson(string InterfaceAlias, int InterfaceMetric, int NlMtu);
+    private sealed record InterfaceJson(string InterfaceAlias, int InterfaceMetric, long NlMtu);
 }
