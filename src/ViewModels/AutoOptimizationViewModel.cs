@@ -159,7 +159,7 @@ public partial class AutoOptimizationViewModel : GateViewModel
                     var unit = b.ByPing ? "ms" : "Mbps";
                     BinaryGroups.Add(new(b.Title, b.Description,
                         [new("有効", $"{results[0]:F1} {unit}", winner == 0), new("無効", $"{results[1]:F1} {unit}", winner == 1)],
-                        $"{b.Title.Split(' ')[0]}: {(winner == 0 ? "有効" : "無効")} を推奨"));
+                        $"{b.Title.Split(" — ")[0]}: {(winner == 0 ? "有効" : "無効")} を推奨"));
                 }
             });
             BenchmarkProgressText = $"計測が完了しました ({total} 回)。設定は計測前の状態に戻しています。";

@@ -17,8 +17,9 @@ public sealed class MainWindowViewModel
         Version = version;
         TcpTuning = tcpTuning;
         Maintenance = maintenance;
+        // Newest first, so that the latest result is in sight in the small log panel.
         executor.CommandExecuted += (_, r) => Dispatcher.UIThread.Post(() =>
-            CommandLogEntries.Add(new CommandLogEntry(DateTime.Now, r.CommandLine, r.Success, r.Success ? r.Output : r.Error)));
+            CommandLogEntries.Insert(0, new CommandLogEntry(DateTime.Now, r.CommandLine, r.Success, r.Success ? r.Output : r.Error)));
     }
 
     public DnsSettingsViewModel DnsSettings { get; }

@@ -48,6 +48,7 @@ public class AutoOptimizationTests : AppTest
         Assert.Single(vm.AutoTuningRows, r => r.IsBest);
         Assert.Equal(5, vm.BinaryGroups.Count);
         Assert.All(vm.BinaryGroups, g => Assert.Single(g.Rows, r => r.IsBest));
+        Assert.StartsWith("TCP タイムスタンプ: ", vm.BinaryGroups[4].RecommendationText);
         Assert.Equal(before, await tcp.GetStatusAsync());
 
         await vm.ApplyRecommendedSettingsCommand.ExecuteAsync(null);

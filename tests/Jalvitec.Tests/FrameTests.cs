@@ -19,8 +19,8 @@ public class FrameTests : AppTest
         var executor = Get<ICommandExecutor>();
         await executor.RunAsync("ipconfig", "/flushdns");
         await executor.RunAsync("netsh", "no-such-command");
-        Assert.True(Log().Last(e => e.CommandLine == "ipconfig /flushdns").Success);
-        var failed = Log().Last(e => e.CommandLine == "netsh no-such-command");
+        Assert.True(Log().First(e => e.CommandLine == "ipconfig /flushdns").Success);
+        var failed = Log().First(e => e.CommandLine == "netsh no-such-command");
         Assert.False(failed.Success);
         Assert.NotEmpty(failed.Detail);
     }

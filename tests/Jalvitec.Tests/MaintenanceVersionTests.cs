@@ -13,7 +13,7 @@ public class MaintenanceVersionTests : AppTest
         var vm = Get<MaintenanceViewModel>();
         await vm.ResetWinsockCommand.ExecuteAsync(null);
         Assert.Contains("再起動", vm.StatusText);
-        Assert.True(Log().Last(e => e.CommandLine == "netsh winsock reset").Success);
+        Assert.True(Log().First(e => e.CommandLine == "netsh winsock reset").Success);
     }
 
     [AvaloniaFact]

@@ -95,6 +95,6 @@ public abstract class AppTest
     protected static async Task Until(Func<bool> condition)
     {
         for (var i = 0; i < 500 && !condition(); i++) await Task.Delay(20);
-        Assert.True(condition(), string.Join("\n", Log().TakeLast(10).Select(e => e.Timestamp.ToString("ss.fff") + " " + e.Success + " " + e.CommandLine[Math.Min(60, e.CommandLine.Length)..] + " => " + e.Detail.Replace("\n", ""))));
+        Assert.True(condition(), string.Join("\n", Log().Take(10).Select(e => e.Timestamp.ToString("ss.fff") + " " + e.Success + " " + e.CommandLine[Math.Min(60, e.CommandLine.Length)..] + " => " + e.Detail.Replace("\n", ""))));
     }
 }
