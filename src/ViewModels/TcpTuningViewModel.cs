@@ -98,7 +98,8 @@ public partial class TcpTuningViewModel : GateViewModel
     [RelayCommand]
     private Task SetTcpGlobalFeature(string parameter)
     {
-        var (feature, enable) = (parameter.Split(':')[0], bool.Parse(parameter.Split(':')[1]));
+        var parts = parameter.Split(':');
+        var (feature, enable) = (parts[0], bool.Parse(parts[1]));
         return EditAsync($"{feature} を{(enable ? "有効化" : "無効化")}", () => _tcp.SetGlobalFeatureAsync(feature.ToLowerInvariant(), enable));
     }
 

@@ -15,13 +15,10 @@ public sealed class WindowsNetworkAdapterService(ICommandExecutor executor) : IN
         (await executor.QueryJsonAsync<AdapterJson[]>(Query))
             .Select(a => new NetworkAdapterInfo(a.Name, a.Status != "Disabled", a.Ipv4 ?? [], a.Ipv6 ?? [])).ToList();
 
-    public async Task<NetworkAdapterDetails?> GetDetailsAsync(string adapterName) =>
-        await executor.QueryJsonAsync<NetworkAdapterDetailsJson>(
-            $"Get-NetAdapter -Name {Quote(adapterName)} | Select-Object MacAddress, LinkSpeed | ConvertTo-Json") is { } d
-            ? new NetworkAdapterDetails(d.MacAddress, d.LinkSpeed) : null;
+    public Task<NetworkAdapterDetails?> GetDetailsAsync(string adapterName) => executor.QueryJsonAsync<NetworkAdapterDetails?>(
+        $"Get-NetAdapter -Name {Quote(adapterName)} | Select-Object MacAddress, LinkSpeed | ConvertTo-Json");
 
     private sealed record AdapterJson(string Name, string Status, string[]? Ipv4, string[]? Ipv6);
-    private sealed record NetworkAdapterDetailsJson(string? MacAddress, string? LinkSpeed);
 }
 
 public sealed class WindowsDnsConfigurationService(ICommandExecutor executor) : IDnsConfigurationService
