@@ -69,6 +69,8 @@ public class DnsSettingsTests : AppTest
         await vm.ApplyCommand.ExecuteAsync(null);
         Assert.Equal(preset.Ipv4Servers, vm.SelectedAdapter!.Ipv4DnsServers);
         Assert.Equal(4, Logged($"dothost={preset.DotHost}"));
+        await vm.ApplyCommand.ExecuteAsync(null);
+        Assert.DoesNotContain("失敗", vm.StatusMessage);
 
         vm.SelectedPreset = vm.Presets[1];
         await Until(() => !vm.EnableDoh);

@@ -52,9 +52,12 @@ public sealed class WindowsDohConfigurationService(ICommandExecutor executor) : 
 
 public sealed class WindowsDotConfigurationService(ICommandExecutor executor) : IDotConfigurationService
 {
-    public Task<CommandResult> SetAsync(string server, string host, bool enable) => enable
-        ? executor.RunAsync("netsh", "dns", "add", "encryption", $"server={server}", $"dothost={host}", "autoupgrade=yes", "udpfallback=no")
-        : executor.RunAsync("netsh", "dns", "delete", "encryption", $"server={server}", "protocol=dot");
+    // As for DoH, an earlier registration is removed first: adding one again fails.
+    public async Task<CommandResult> SetAsync(string server, string host, bool enable)
+    {
+        var remove = await executor.RunAsync("netsh", "dns", "delete", "encryption", $"server={server}", "protocol=dot");
+        return enable ? await executor.RunAsync("netsh", "dns", "add", "encryption", $"server={server}", $"dothost={host}", "autoupgrade=yes", "udpfallback=no") : remove;
+    }
 }
 
 public sealed class WindowsDnsCacheService(ICommandExecutor executor) : IDnsCacheService
